@@ -253,25 +253,34 @@ namespace Ixrorix.Bridge
 
                     // Track column units
                     var columnUnits = new Dictionary<int, string>();
-                    // Units are keyed by field index, and AddScheduleSheet looks them up by body
-                    // column index. A column gets a unit label only when its field is area, length
+                    // Units are keyed by body column index, as AddScheduleSheet looks them up.
+                    // Hidden fields have no column, so they are skipped without using up an
+                    // index. A column gets a unit label only when its field is area, length
                     // or volume. The label is text only; the values are not converted.
+                    int column = 0;
                     for (int i = 0; i < def.GetFieldCount(); i++)
                     {
                         ScheduleField field = def.GetField(i);
+                        if (field.IsHidden)
+                        {
+                            continue;
+                        }
+
                         ForgeTypeId specId = field.GetSpecTypeId();
                         if (specId == SpecTypeId.Area)
                         {
-                            columnUnits[i] = "m²";
+                            columnUnits[column] = "m²";
                         }
                         else if (specId == SpecTypeId.Length)
                         {
-                            columnUnits[i] = "m";
+                            columnUnits[column] = "m";
                         }
                         else if (specId == SpecTypeId.Volume)
                         {
-                            columnUnits[i] = "m3";
+                            columnUnits[column] = "m3";
                         }
+
+                        column++;
                     }
 
                     columnUnitsMap[schedule.Id.IntegerValue] = columnUnits;
