@@ -1,0 +1,103 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Ixrorix.Bridge.Tests
+{
+    /// <summary>
+    /// Runs the stand-in host in this process, on a thread of its own as Revit's main thread: it
+    /// opens the model, loads the add-in by its manifest (IxrorixApp.OnStartup) and serves raised
+    /// external events until disposed. Requests go over HTTP with the token from the token file.
+    /// </summary>
+    public class HostFixture : IDisposable
+    {
+        public static readonly string SampleModel = Path.Combine(AppContext.BaseDirectory, "sample-model.json");
+        public static readonly string DataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ixrorix");
+        private static readonly StringWriter Screen = new StringWriter();
+        private static readonly TextWriter ScreenWriter = Capture();
+        private readonly CancellationTokenSource _stop = new CancellationTokenSource();
+        private readonly Thread _main;
+
+        public HostFixture() : this(SampleModel)
+        {
+        }
+
+        internal HostFixture(string modelPath)
+        {
+            _main = new Thread(() => RevitHost.Host.Run(modelPath, _stop.Token)) { Name = "Revit main" };
+            _main.Start();
+            for (int i = 0; i < 200 && Client == null; i++)
+            {
+                try
+                {
+                    using var probe = new HttpClient();
+                    probe.GetAsync(Url("/health")).Result.EnsureSuccessStatusCode();
+                    Client = new HttpClient();
+                    Client.DefaultRequestHeaders.Add("X-Ixrorix-Token", Token);
+                }
+                catch (AggregateException)
+                {
+                    Thread.Sleep(50);
+                }
+            }
+        }
+
+        public HttpClient Client { get; }
+        public static string Token => File.ReadAllText(Path.Combine(DataFolder, "bridge-token.txt"));
+
+        /// <summary>What the host printed on its console, which stands for Revit's screen.</summary>
+        public static string ScreenText
+        {
+            get
+            {
+                lock (ScreenWriter)
+                    return Screen.ToString();
+            }
+        }
+
+        public static string Url(string path) => "http://localhost:8775" + path;
+
+        /// <summary>A copy of the sample model with a change, in a file of its own.</summary>
+        public static string ModelVariant(Action<JObject> change)
+        {
+            JObject model = JObject.Parse(File.ReadAllText(SampleModel));
+            change(model);
+            string path = Path.Combine(Path.GetTempPath(), "ixrorix-model-" + Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(path, model.ToString());
+            return path;
+        }
+
+        public static JObject Element(JObject model, int id) =>
+            (JObject)((JArray)model["elements"]).First(e => (int)e["id"] == id);
+
+        public (HttpStatusCode Status, JToken Body) Get(string path) => Read(Client.GetAsync(Url(path)).Result);
+
+        public (HttpStatusCode Status, JToken Body) Post(string path, object body) =>
+            Read(Client.PostAsync(Url(path), new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json")).Result);
+
+        public static (HttpStatusCode Status, JToken Body) Read(HttpResponseMessage response) =>
+            (response.StatusCode, JToken.Parse(response.Content.ReadAsStringAsync().Result));
+
+        public void Dispose()
+        {
+            _stop.Cancel();
+            _main.Join();
+            Client?.Dispose();
+        }
+
+        private static TextWriter Capture()
+        {
+            TextWriter writer = TextWriter.Synchronized(Screen);
+            Console.SetOut(writer);
+            return writer;
+        }
+    }
+}
