@@ -32,23 +32,19 @@ namespace Ixrorix.Bridge.Tests
 
         internal HostFixture(string modelPath)
         {
+            // The host prints a line once it has started the add-in; a request sent while the
+            // listener starts can hit a fault of .NET's HttpListener on Linux, so none is sent before.
+            int loaded = LoadedCount();
             _main = new Thread(() => RevitHost.Host.Run(modelPath, _stop.Token)) { Name = "Revit main" };
             _main.Start();
-            for (int i = 0; i < 200 && Client == null; i++)
-            {
-                try
-                {
-                    using var probe = new HttpClient();
-                    probe.GetAsync(Url("/health")).Result.EnsureSuccessStatusCode();
-                    Client = new HttpClient();
-                    Client.DefaultRequestHeaders.Add("X-Ixrorix-Token", Token);
-                }
-                catch (AggregateException)
-                {
-                    Thread.Sleep(50);
-                }
-            }
+            SpinWait.SpinUntil(() => LoadedCount() > loaded, 10000);
+            Client = new HttpClient();
+            Client.DefaultRequestHeaders.Add("X-Ixrorix-Token", Token);
+            // One connection a request, as curl calls make.
+            Client.DefaultRequestHeaders.ConnectionClose = true;
         }
+
+        private static int LoadedCount() => ScreenText.Split("Loaded add-in:").Length;
 
         public HttpClient Client { get; }
         public static string Token => File.ReadAllText(Path.Combine(DataFolder, "bridge-token.txt"));
@@ -88,6 +84,12 @@ namespace Ixrorix.Bridge.Tests
 
         public void Dispose()
         {
+            // The client has its answer once the body is written, before the server closes it and
+            // logs the request; stopping the listener in between ends the process. So the host
+            // stops only once the request log has been still for a moment.
+            string log = Path.Combine(DataFolder, "logs", "bridge.log");
+            for (long size = -1; size != new FileInfo(log).Length; Thread.Sleep(100))
+                size = new FileInfo(log).Length;
             _stop.Cancel();
             _main.Join();
             Client?.Dispose();
