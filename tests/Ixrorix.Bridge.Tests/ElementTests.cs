@@ -14,43 +14,36 @@ namespace Ixrorix.Bridge.Tests
             _host = host;
         }
 
-        private JToken Ok(string path)
-        {
-            var (status, body) = _host.Get(path);
-            Assert.Equal(HttpStatusCode.OK, status);
-            return body;
-        }
-
-        private int[] Ids(string path) => Ok(path)["items"].Select(i => (int)i["id"]).ToArray();
+        private int[] Ids(string path) => _host.GetOk(path)["items"].Select(i => (int)i["id"]).ToArray();
 
         [Fact]
         public void ElementsOfACategoryPaged()
         {
-            JToken page = Ok("/elements?category=doors&limit=3&offset=1");
+            JToken page = _host.GetOk("/elements?category=doors&limit=3&offset=1");
             Assert.Equal(new[] { 501, 502, 503 }, page["items"].Select(i => (int)i["id"]));
             Assert.Equal(4, (int)page["total_count"]);
             Assert.False((bool)page["has_more"]);
-            Assert.True((bool)Ok("/elements?category=doors&limit=3")["has_more"]);
-            Assert.Equal(39, (int)Ok("/elements")["total_count"]);
+            Assert.True((bool)_host.GetOk("/elements?category=doors&limit=3")["has_more"]);
+            Assert.Equal(39, (int)_host.GetOk("/elements")["total_count"]);
         }
 
         [Fact]
         public void ElementDetails()
         {
-            JToken door = Ok("/elements/502");
+            JToken door = _host.GetOk("/elements/502");
             Assert.Equal("1830 x 2134mm", (string)door["type_name"]);
             Assert.Equal("Double-Glass", (string)door["family_name"]);
             Assert.Equal("Level 1", (string)door["level"]);
             Assert.Equal("New Construction", (string)door["phase_created"]);
             Assert.Equal("", (string)door["phase_demolished"]);
             Assert.Equal("Architecture", (string)door["workset"]);
-            Assert.Equal("Existing", (string)Ok("/elements/401")["phase_created"]);
+            Assert.Equal("Existing", (string)_host.GetOk("/elements/401")["phase_created"]);
         }
 
         [Fact]
         public void ElementParametersOfInstanceAndType()
         {
-            JToken parameters = Ok("/elements/400/parameters");
+            JToken parameters = _host.GetOk("/elements/400/parameters");
             JToken length = parameters["instance_parameters"].Single(p => (string)p["name"] == "Length");
             Assert.Equal("30", (string)length["value"]);
             Assert.Equal("9144", (string)length["value_string"]);
@@ -60,13 +53,13 @@ namespace Ixrorix.Bridge.Tests
             Assert.Equal(("100", "Level 1", "ElementId"), ((string)level["value"], (string)level["value_string"], (string)level["storage_type"]));
             JToken width = parameters["type_parameters"].Single(p => (string)p["name"] == "Width");
             Assert.Equal(("0.656168", "200"), ((string)width["value"], (string)width["value_string"]));
-            Assert.Empty(Ok("/elements/800/parameters")["type_parameters"]);
+            Assert.Empty(_host.GetOk("/elements/800/parameters")["type_parameters"]);
         }
 
         [Fact]
         public void SearchCombinesFilters()
         {
-            JToken found = Ok("/search?category=Doors&level=level%201&name_contains=x%202134&family_contains=single&type_contains=915&parameter_name=Comments&parameter_value=ENTRANCE");
+            JToken found = _host.GetOk("/search?category=Doors&level=level%201&name_contains=x%202134&family_contains=single&type_contains=915&parameter_name=Comments&parameter_value=ENTRANCE");
             Assert.Equal(500, (int)found["items"].Single()["id"]);
             Assert.Equal("915 x 2134mm", (string)found["items"][0]["type_name"]);
         }
@@ -74,7 +67,7 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void EachSearchFilterNarrows()
         {
-            Assert.Equal(39, (int)Ok("/search?limit=1")["total_count"]);
+            Assert.Equal(39, (int)_host.GetOk("/search?limit=1")["total_count"]);
             Assert.Equal(new[] { 400, 401, 402 }, Ids("/search?category=walls"));
             Assert.Equal(new[] { 402, 503, 602, 603 }, Ids("/search?level=Level 2"));
             Assert.Equal(new[] { 600 }, Ids("/search?name_contains=reading"));
@@ -91,25 +84,25 @@ namespace Ixrorix.Bridge.Tests
         {
             // Doors hold the schedule level, walls the reference level, floors and rooms the level.
             Assert.Equal(new[] { 400, 401, 410, 500, 501, 502, 600, 601 }, Ids("/search?level=Level 1"));
-            Assert.Equal("", (string)Ok("/elements/800")["level"]);
+            Assert.Equal("", (string)_host.GetOk("/elements/800")["level"]);
         }
 
         [Fact]
         public void LocationsInMillimetres()
         {
-            Assert.Equal(JToken.Parse("{'kind':'point','x_mm':3048.0,'y_mm':6096.0,'z_mm':0.0}"), Ok("/elements/502")["location"]);
-            Assert.Equal(JToken.Parse("{'kind':'curve','length_mm':6096.0}"), Ok("/elements/401")["location"]);
-            Assert.Equal(JTokenType.Null, Ok("/elements/410")["location"].Type);
+            Assert.Equal(JToken.Parse("{'kind':'point','x_mm':3048.0,'y_mm':6096.0,'z_mm':0.0}"), _host.GetOk("/elements/502")["location"]);
+            Assert.Equal(JToken.Parse("{'kind':'curve','length_mm':6096.0}"), _host.GetOk("/elements/401")["location"]);
+            Assert.Equal(JTokenType.Null, _host.GetOk("/elements/410")["location"].Type);
         }
 
         [Fact]
         public void SearchPages()
         {
-            JToken page = Ok("/search?category=Doors&limit=2&offset=2");
+            JToken page = _host.GetOk("/search?category=Doors&limit=2&offset=2");
             Assert.Equal(new[] { 502, 503 }, page["items"].Select(i => (int)i["id"]));
             Assert.Equal(4, (int)page["total_count"]);
             Assert.False((bool)page["has_more"]);
-            Assert.True((bool)Ok("/search?category=Doors&limit=2&offset=1")["has_more"]);
+            Assert.True((bool)_host.GetOk("/search?category=Doors&limit=2&offset=1")["has_more"]);
         }
 
         [Fact]

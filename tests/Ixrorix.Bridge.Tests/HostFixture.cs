@@ -79,6 +79,22 @@ namespace Ixrorix.Bridge.Tests
         public (HttpStatusCode Status, JToken Body) Post(string path, object body) =>
             Read(Client.PostAsync(Url(path), new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json")).Result);
 
+        /// <summary>A GET that must answer 200.</summary>
+        public JToken GetOk(string path)
+        {
+            var (status, body) = Get(path);
+            Assert.Equal(HttpStatusCode.OK, status);
+            return body;
+        }
+
+        /// <summary>A POST that must answer 200.</summary>
+        public JToken PostOk(string path, object body)
+        {
+            var (status, answer) = Post(path, body);
+            Assert.Equal(HttpStatusCode.OK, status);
+            return answer;
+        }
+
         public static (HttpStatusCode Status, JToken Body) Read(HttpResponseMessage response) =>
             (response.StatusCode, JToken.Parse(response.Content.ReadAsStringAsync().Result));
 

@@ -14,19 +14,12 @@ namespace Ixrorix.Bridge.Tests
             _host = host;
         }
 
-        private JToken Ok(string path)
-        {
-            var (status, body) = _host.Get(path);
-            Assert.Equal(HttpStatusCode.OK, status);
-            return body;
-        }
-
         private static string[] Names(JToken rows, string member = "name") => rows.Select(r => (string)r[member]).ToArray();
 
         [Fact]
         public void Info()
         {
-            JToken info = Ok("/model/info");
+            JToken info = _host.GetOk("/model/info");
             Assert.Equal("Harbour Library", (string)info["project_name"]);
             Assert.Equal("Port Ellis Council", (string)info["client_name"]);
             Assert.Equal("2025", (string)info["revit_version"]);
@@ -37,7 +30,7 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void ProjectSummary()
         {
-            JToken summary = Ok("/model/project-summary?sample_limit=2");
+            JToken summary = _host.GetOk("/model/project-summary?sample_limit=2");
             Assert.Equal(new[] { "Views", "Doors" }, Names(summary["top_categories"]));
             Assert.Equal(new[] { "Level 1", "Level 2" }, Names(summary["levels"]));
             Assert.Equal(4, (int)summary["warnings"]["total_count"]);
@@ -49,7 +42,7 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void HealthSummary()
         {
-            JToken health = Ok("/model/health-summary");
+            JToken health = _host.GetOk("/model/health-summary");
             Assert.Equal(3, (int)health["unique_warning_descriptions"]);
             Assert.Equal(1, (int)health["empty_sheet_count"]);
             Assert.Equal(3, (int)health["schedule_count"]);
@@ -59,7 +52,7 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void Categories()
         {
-            JToken categories = Ok("/model/categories");
+            JToken categories = _host.GetOk("/model/categories");
             Assert.Equal(4, (int)categories.Single(c => (string)c["name"] == "Doors")["count"]);
             Assert.DoesNotContain("Title Blocks", Names(categories));
         }
@@ -67,7 +60,7 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void LevelsInMillimetres()
         {
-            JToken levels = Ok("/model/levels");
+            JToken levels = _host.GetOk("/model/levels");
             Assert.Equal(new[] { "Level 1", "Level 2", "Roof" }, Names(levels));
             Assert.Equal(3048.0, (double)levels[1]["elevation_mm"]);
             Assert.Equal(6096.0, (double)levels[2]["elevation_mm"]);
@@ -76,19 +69,19 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void RoomsInSquareMetresWithoutUnplacedOnes()
         {
-            JToken rooms = Ok("/model/rooms");
+            JToken rooms = _host.GetOk("/model/rooms");
             Assert.Equal(new[] { "101", "102", "201" }, Names(rooms, "number"));
             Assert.Equal(41.806, (double)rooms[0]["area_m2"]);
             Assert.Equal(26.213, (double)rooms[0]["perimeter_m"]);
             Assert.Equal("Public", (string)rooms[0]["department"]);
             Assert.Equal("Level 2", (string)rooms[2]["level"]);
-            Assert.Single(Ok("/model/rooms?limit=1"));
+            Assert.Single(_host.GetOk("/model/rooms?limit=1"));
         }
 
         [Fact]
         public void Warnings()
         {
-            JToken warnings = Ok("/model/warnings");
+            JToken warnings = _host.GetOk("/model/warnings");
             Assert.Equal(4, (int)warnings["total_count"]);
             Assert.Equal(3, (int)warnings["unique_descriptions"]);
             Assert.StartsWith("Highlighted walls overlap", (string)warnings["by_description"][0]["description"]);
@@ -97,7 +90,7 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void Links()
         {
-            JToken links = Ok("/model/links");
+            JToken links = _host.GetOk("/model/links");
             Assert.Equal(new[] { "MEP.rvt : 1 : location <Not Shared>", "Structure.rvt : 1 : location <Not Shared>" }, Names(links));
             Assert.False((bool)links[0]["loaded"]);
             Assert.True((bool)links[1]["loaded"]);
@@ -107,7 +100,7 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void WorksetsOfUsersAndViews()
         {
-            JToken worksets = Ok("/model/worksets");
+            JToken worksets = _host.GetOk("/model/worksets");
             Assert.True((bool)worksets["is_workshared"]);
             Assert.Equal(new[] { "Architecture", "Links", "Shared Levels and Grids", "Views \"Floor Plan: Level 1\"" }, Names(worksets["worksets"]));
             Assert.Equal("j.okafor", (string)worksets["worksets"][0]["owner"]);
@@ -116,17 +109,17 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void SheetsPaged()
         {
-            JToken page = Ok("/model/sheets?limit=2&offset=1");
+            JToken page = _host.GetOk("/model/sheets?limit=2&offset=1");
             Assert.Equal(new[] { "A102", "A201" }, Names(page["items"], "number"));
             Assert.Equal(3, (int)page["total_count"]);
             Assert.False((bool)page["has_more"]);
-            Assert.Equal("MK", (string)Ok("/model/sheets")["items"][0]["approved_by"]);
+            Assert.Equal("MK", (string)_host.GetOk("/model/sheets")["items"][0]["approved_by"]);
         }
 
         [Fact]
         public void ViewsArePrintableNonTemplates()
         {
-            JToken views = Ok("/model/views")["items"];
+            JToken views = _host.GetOk("/model/views")["items"];
             Assert.Equal(11, views.Count());
             Assert.DoesNotContain("Architectural Plan", Names(views));
             Assert.DoesNotContain("Door Legend", Names(views));
@@ -136,7 +129,7 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void SchedulesWithoutTemplates()
         {
-            JToken schedules = Ok("/model/schedules")["items"];
+            JToken schedules = _host.GetOk("/model/schedules")["items"];
             Assert.Equal(new[] { "<Revision Schedule>", "Door Schedule", "Room Schedule" }, Names(schedules));
             Assert.True((bool)schedules[0]["is_titleblock_revision_schedule"]);
         }
@@ -144,7 +137,7 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void FamiliesWithPlacedCounts()
         {
-            JToken families = Ok("/model/families")["families"];
+            JToken families = _host.GetOk("/model/families")["families"];
             Assert.Equal(new[] { "Single-Flush", "Double-Glass", "A1 Metric" }, Names(families, "family_name"));
             Assert.Equal(3, (int)families[0]["placed_instance_count"]);
             Assert.Equal(2, (int)families[0]["type_count"]);
@@ -153,10 +146,10 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void FamilyTypesFilteredBySubstrings()
         {
-            JToken types = Ok("/model/family-types?category=door&family_name=single")["types"];
+            JToken types = _host.GetOk("/model/family-types?category=door&family_name=single")["types"];
             Assert.Equal(new[] { "813 x 2134mm", "915 x 2134mm" }, Names(types, "type_name"));
             Assert.Equal(300, (int)types[0]["family_id"]);
-            JToken wall = Ok("/model/family-types?category=walls")["types"].Single();
+            JToken wall = _host.GetOk("/model/family-types?category=walls")["types"].Single();
             Assert.True((bool)wall["is_system_family"]);
             Assert.Equal(JTokenType.Null, wall["family_id"].Type);
         }
@@ -164,7 +157,7 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void Titleblocks()
         {
-            JToken titleblocks = Ok("/model/titleblocks");
+            JToken titleblocks = _host.GetOk("/model/titleblocks");
             Assert.Equal(new[] { "A1", "A3" }, Names(titleblocks, "type_name"));
             Assert.False((bool)titleblocks[1]["is_active"]);
         }
@@ -172,7 +165,7 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void NamingAuditByPrefix()
         {
-            JToken audit = Ok("/model/naming-audit?prefix=level");
+            JToken audit = _host.GetOk("/model/naming-audit?prefix=level");
             // Prefixes compare without case; blank names and templates are not checked.
             string[] views = Names(audit["view_issues"]);
             Assert.DoesNotContain("Level 1", views);
@@ -180,18 +173,18 @@ namespace Ixrorix.Bridge.Tests
             Assert.DoesNotContain("Architectural Plan", views);
             Assert.Equal(3, (int)audit["schedule_issue_count"]);
             Assert.Equal(0, (int)audit["sheet_issue_count"]);
-            Assert.Equal(0, (int)Ok("/model/naming-audit")["view_issue_count"]);
-            Assert.Equal(2, (int)Ok("/model/naming-audit?prefix=level&limit=2")["view_issue_count"]);
+            Assert.Equal(0, (int)_host.GetOk("/model/naming-audit")["view_issue_count"]);
+            Assert.Equal(2, (int)_host.GetOk("/model/naming-audit?prefix=level&limit=2")["view_issue_count"]);
         }
 
         [Fact]
         public void LimitsAreDefaultedAndCapped()
         {
-            Assert.Equal(500, (int)Ok("/model/sheets?limit=9999")["limit"]);
-            Assert.Equal(500, (int)Ok("/model/views?limit=0")["limit"]);
-            Assert.Equal(0, (int)Ok("/model/views?offset=-4")["offset"]);
-            Assert.Equal(50, (int)Ok("/elements?limit=abc")["limit"]);
-            Assert.Equal(500, (int)Ok("/elements?limit=9999")["limit"]);
+            Assert.Equal(500, (int)_host.GetOk("/model/sheets?limit=9999")["limit"]);
+            Assert.Equal(500, (int)_host.GetOk("/model/views?limit=0")["limit"]);
+            Assert.Equal(0, (int)_host.GetOk("/model/views?offset=-4")["offset"]);
+            Assert.Equal(50, (int)_host.GetOk("/elements?limit=abc")["limit"]);
+            Assert.Equal(500, (int)_host.GetOk("/elements?limit=9999")["limit"]);
         }
     }
 

@@ -18,17 +18,10 @@ namespace Ixrorix.Bridge.Tests
             _host = host;
         }
 
-        private JToken Ok(string path)
-        {
-            var (status, body) = _host.Get(path);
-            Assert.Equal(HttpStatusCode.OK, status);
-            return body;
-        }
-
         [Fact]
         public void ColumnSum()
         {
-            JToken sum = Ok("/schedule/column-sum?schedule=door&column=cost");
+            JToken sum = _host.GetOk("/schedule/column-sum?schedule=door&column=cost");
             Assert.Equal("Door Schedule", (string)sum["schedule_name"]);
             Assert.Equal("Unit Cost", (string)sum["matched_field_name"]);
             Assert.Equal(2480.5, (double)sum["sum"]);
@@ -42,7 +35,7 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void ColumnsAfterAHiddenFieldAndHiddenColumns()
         {
-            JToken sum = Ok("/schedule/column-sum?schedule=Room Schedule&column=Area");
+            JToken sum = _host.GetOk("/schedule/column-sum?schedule=Room Schedule&column=Area");
             Assert.Equal(2, (int)sum["resolved_column_index"]);
             Assert.Equal("41.81 m²", (string)sum["sample_cell_texts"][1]);
             Assert.Equal(JToken.Parse("{'use_default':false,'accuracy':0.01,'rounding_method':'Nearest','suppress_trailing_zeros':false,'suppress_leading_zeros':false,'unit_type_id':'unit:squareMeters','unit_label':'Square meters'}"),
@@ -57,13 +50,13 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void ExportJsonRowsByHeading()
         {
-            JToken export = Ok("/schedule/export-json?schedule=Room Schedule&columns=number,AREA&limit=3");
+            JToken export = _host.GetOk("/schedule/export-json?schedule=Room Schedule&columns=number,AREA&limit=3");
             Assert.Equal(new[] { 0, 2 }, export["columns"].Select(c => (int)c["table_column_index"]));
             Assert.Equal(3, (int)export["returned_row_count"]);
             Assert.Equal(5, (int)export["total_body_row_count"]);
             Assert.Equal(JToken.Parse("{'Number':'101','Area':'41.81 m²'}"), export["rows"][1]);
             // A blank heading falls back to the field's name.
-            Assert.Equal("Width", (string)Ok("/schedule/export-json?schedule=Door Schedule")["columns"][2]["heading"]);
+            Assert.Equal("Width", (string)_host.GetOk("/schedule/export-json?schedule=Door Schedule")["columns"][2]["heading"]);
         }
 
         [Fact]
@@ -140,7 +133,7 @@ namespace Ixrorix.Bridge.Tests
 
             // The export turns group headers and the grand total off inside a transaction that it
             // rolls back, so the schedule keeps its own settings.
-            JToken rows = Ok("/schedule/export-json?schedule=Door Schedule")["rows"];
+            JToken rows = _host.GetOk("/schedule/export-json?schedule=Door Schedule")["rows"];
             Assert.Equal("Level 1", (string)rows[1]["Mark"]);
             Assert.Equal("Grand total: 4", (string)rows.Last["Mark"]);
         }

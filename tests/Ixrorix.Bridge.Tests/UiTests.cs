@@ -15,13 +15,6 @@ namespace Ixrorix.Bridge.Tests
             _host = host;
         }
 
-        private JToken Ok(string path, object body)
-        {
-            var (status, answer) = _host.Post(path, body);
-            Assert.Equal(HttpStatusCode.OK, status);
-            return answer;
-        }
-
         private int[] Selected() => _host.Get("/ui/selection").Body["selected_ids"].Values<int>().ToArray();
 
         // What the host printed while the action ran: the screen of the stand-in.
@@ -35,7 +28,7 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void Selection()
         {
-            Ok("/ui/select-elements", new { element_ids = new[] { 400, 502 } });
+            _host.PostOk("/ui/select-elements", new { element_ids = new[] { 400, 502 } });
             JToken selection = _host.Get("/ui/selection").Body;
             Assert.Equal(2, (int)selection["selected_count"]);
             Assert.Equal(new[] { "Walls", "Doors" }, selection["elements"].Select(e => (string)e["category"]));
@@ -45,7 +38,7 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void SelectionSummary()
         {
-            Ok("/ui/select-elements", new { element_ids = new[] { 500, 503, 501, 402 } });
+            _host.PostOk("/ui/select-elements", new { element_ids = new[] { 500, 503, 501, 402 } });
             JToken summary = _host.Get("/ui/selection-summary").Body;
             Assert.Equal(JToken.Parse("[{'category':'Doors','count':3},{'category':'Walls','count':1}]"), summary["by_category"]);
             Assert.Equal(JToken.Parse("[{'level':'Level 2','count':2},{'level':'Level 1','count':2}]"), summary["by_level"]);
@@ -56,7 +49,7 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void SelectionParameters()
         {
-            Ok("/ui/select-elements", new { element_ids = new[] { 500, 501, 503 } });
+            _host.PostOk("/ui/select-elements", new { element_ids = new[] { 500, 501, 503 } });
             JToken parameters = _host.Get("/ui/selection-parameters").Body;
             Assert.Equal(3, (int)parameters["inspected_count"]);
             JToken cost = parameters["common_parameters"].Single(p => (string)p["name"] == "Unit Cost");
@@ -67,7 +60,7 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void SelectElementsWithoutZoom()
         {
-            string shown = Shown(() => Assert.False((bool)Ok("/ui/select-elements", new { element_ids = new[] { 503 } })["zoomed"]));
+            string shown = Shown(() => Assert.False((bool)_host.PostOk("/ui/select-elements", new { element_ids = new[] { 503 } })["zoomed"]));
             Assert.Equal(new[] { 503 }, Selected());
             Assert.DoesNotContain("ShowElements", shown);
         }
@@ -75,7 +68,7 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void ZoomToElements()
         {
-            string shown = Shown(() => Assert.True((bool)Ok("/ui/zoom-to-elements", new { element_ids = new[] { 600, 601 } })["zoomed"]));
+            string shown = Shown(() => Assert.True((bool)_host.PostOk("/ui/zoom-to-elements", new { element_ids = new[] { 600, 601 } })["zoomed"]));
             Assert.Equal(new[] { 600, 601 }, Selected());
             Assert.Contains("ShowElements: 600, 601", shown);
         }
@@ -83,7 +76,7 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void SelectBySearch()
         {
-            JToken result = Ok("/ui/select-by-search", new { category = "Walls", level = "Level 1" });
+            JToken result = _host.PostOk("/ui/select-by-search", new { category = "Walls", level = "Level 1" });
             Assert.Equal("select_by_search", (string)result["source"]);
             Assert.Equal(new[] { 400, 401 }, Selected());
         }
@@ -91,7 +84,7 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void ZoomToSearch()
         {
-            string shown = Shown(() => Assert.Equal("zoom_to_search", (string)Ok("/ui/zoom-to-search", new { family_contains = "single", limit = 2 })["source"]));
+            string shown = Shown(() => Assert.Equal("zoom_to_search", (string)_host.PostOk("/ui/zoom-to-search", new { family_contains = "single", limit = 2 })["source"]));
             Assert.Equal(new[] { 500, 501 }, Selected());
             Assert.Contains("ShowElements: 500, 501", shown);
         }
@@ -99,59 +92,59 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void SelectByCategory()
         {
-            Ok("/ui/select-by-category", new { category = "rooms", limit = 3 });
+            _host.PostOk("/ui/select-by-category", new { category = "rooms", limit = 3 });
             Assert.Equal(new[] { 600, 601, 602 }, Selected());
-            string shown = Shown(() => Ok("/ui/select-by-category", new { category = "Sheets", zoom = true }));
+            string shown = Shown(() => _host.PostOk("/ui/select-by-category", new { category = "Sheets", zoom = true }));
             Assert.Contains("ShowElements: 900, 901, 902", shown);
         }
 
         [Fact]
         public void ZoomToWarning()
         {
-            string shown = Shown(() => Ok("/ui/zoom-to-warning", new { warning_index = 2 }));
+            string shown = Shown(() => _host.PostOk("/ui/zoom-to-warning", new { warning_index = 2 }));
             Assert.Equal(new[] { 500, 503 }, Selected());
             Assert.Contains("ShowElements: 500, 503", shown);
-            Ok("/ui/zoom-to-warning", new { description_contains = "OVERLAP" });
+            _host.PostOk("/ui/zoom-to-warning", new { description_contains = "OVERLAP" });
             Assert.Equal(new[] { 400, 401, 402 }, Selected());
-            Ok("/ui/zoom-to-warning", new { warning_index = 99, limit = 4 });
+            _host.PostOk("/ui/zoom-to-warning", new { warning_index = 99, limit = 4 });
             Assert.Equal(new[] { 400, 401, 402, 500 }, Selected());
         }
 
         [Fact]
         public void SelectSheetViews()
         {
-            JToken result = Ok("/ui/select-sheet-views", new { sheet_number = "a102" });
+            JToken result = _host.PostOk("/ui/select-sheet-views", new { sheet_number = "a102" });
             Assert.Equal(901, (int)result["sheet_id"]);
             Assert.Equal(new[] { 801, 803 }, Selected());
-            string shown = Shown(() => Ok("/ui/select-sheet-views", new { sheet_id = 900, zoom = true }));
+            string shown = Shown(() => _host.PostOk("/ui/select-sheet-views", new { sheet_id = 900, zoom = true }));
             Assert.Contains("ShowElements: 800, 850", shown);
         }
 
         [Fact]
         public void OpenView()
         {
-            string shown = Shown(() => Assert.Equal(804, (int)Ok("/ui/open-view", new { view_name = "section" })["view_id"]));
+            string shown = Shown(() => Assert.Equal(804, (int)_host.PostOk("/ui/open-view", new { view_name = "section" })["view_id"]));
             Assert.Contains("ActiveView: Section A (804)", shown);
-            Assert.Equal("Elevation", (string)Ok("/ui/open-view", new { view_id = 803 })["view_type"]);
+            Assert.Equal("Elevation", (string)_host.PostOk("/ui/open-view", new { view_id = 803 })["view_type"]);
         }
 
         [Fact]
         public void ZoomToRoom()
         {
-            string shown = Shown(() => Ok("/ui/zoom-to-room", new { level = "level 2" }));
+            string shown = Shown(() => _host.PostOk("/ui/zoom-to-room", new { level = "level 2" }));
             // The Storage room on Level 2 has no area, so it is left out.
             Assert.Equal(new[] { 602 }, Selected());
             Assert.Contains("ShowElements: 602", shown);
-            Ok("/ui/zoom-to-room", new { number = "102" });
+            _host.PostOk("/ui/zoom-to-room", new { number = "102" });
             Assert.Equal(new[] { 601 }, Selected());
-            Ok("/ui/zoom-to-room", new { name = "o", limit = 1 });
+            _host.PostOk("/ui/zoom-to-room", new { name = "o", limit = 1 });
             Assert.Equal(new[] { 600 }, Selected());
         }
 
         [Fact]
         public void ClearSelection()
         {
-            Ok("/ui/select-elements", new { element_ids = new[] { 500 } });
+            _host.PostOk("/ui/select-elements", new { element_ids = new[] { 500 } });
             var response = _host.Client.PostAsync(HostFixture.Url("/ui/clear-selection"), new StringContent("")).Result;
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Empty(Selected());
@@ -160,12 +153,12 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void MissingAndInvalidIdsApartAndRepeatsDropped()
         {
-            JToken result = Ok("/ui/select-elements", new { element_ids = new int?[] { 500, 500, -1, null, 0, 9999, 501 } });
+            JToken result = _host.PostOk("/ui/select-elements", new { element_ids = new int?[] { 500, 500, -1, null, 0, 9999, 501 } });
             Assert.Equal(new[] { 500, 501 }, result["selected_ids"].Values<int>());
             Assert.Equal(new[] { -1, 0 }, result["invalid_ids"].Values<int>());
             Assert.Equal(new[] { 9999 }, result["missing_ids"].Values<int>());
 
-            JToken none = Ok("/ui/zoom-to-elements", new { element_ids = new[] { 9999 } });
+            JToken none = _host.PostOk("/ui/zoom-to-elements", new { element_ids = new[] { 9999 } });
             Assert.False((bool)none["zoomed"]);
             Assert.Equal("No valid elements were found to select.", (string)none["message"]);
             Assert.Empty(Selected());
@@ -177,11 +170,11 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void SelectionIsCapped()
         {
-            JToken result = Ok("/ui/select-elements", new { element_ids = Enumerable.Range(1, 300) });
+            JToken result = _host.PostOk("/ui/select-elements", new { element_ids = Enumerable.Range(1, 300) });
             Assert.True((bool)result["truncated"]);
             Assert.Equal(250, (int)result["max_selection"]);
             Assert.Equal(9, (int)result["selected_count"]);
-            Assert.False((bool)Ok("/ui/select-elements", new { element_ids = Enumerable.Range(1, 250) })["truncated"]);
+            Assert.False((bool)_host.PostOk("/ui/select-elements", new { element_ids = Enumerable.Range(1, 250) })["truncated"]);
         }
 
         [Fact]
