@@ -2,8 +2,8 @@
  * Runs delegates on Revit's API thread for other threads and hands back their results.
  * IxrorixBridgeService creates the handler, an ExternalEvent bound to it, and an HTTP server
  * given both on the chosen port. A caller of ExecuteInRevitContext stores an action, signals
- * _requestReady and then blocks on _responseReady. When Revit invokes Execute, it runs the action,
- * records the result or exception and signals back.
+ * _requestReady, raises the external event and then blocks on _responseReady. When Revit
+ * invokes Execute, it runs the action, records the result or exception and signals back.
  */
 using System;
 using System.Threading;
@@ -57,16 +57,17 @@ namespace Ixrorix.Bridge
         private object _result;
         private Exception _error;
 
-        public object ExecuteInRevitContext(Func<UIApplication, object> action, int timeoutMs = 15000)
+        public object ExecuteInRevitContext(ExternalEvent externalEvent, Func<UIApplication, object> action, int timeoutMs = 15000)
         {
             // The lock lets only one caller use the shared action, result and error fields at a
-            // time.
+            // time. The event is raised once the action is stored, so each raise has its action.
             lock (_lock)
             {
                 _pendingAction = action;
                 _result = null;
                 _error = null;
                 _requestReady.Set();
+                externalEvent.Raise();
 
                 var completed = _responseReady.Wait(timeoutMs);
                 _responseReady.Reset();

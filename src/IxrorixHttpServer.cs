@@ -41,7 +41,7 @@ namespace Ixrorix.Bridge
         /// </summary>
         private readonly IxrorixExternalEventHandler _handler;
         /// <summary>
-        /// Raised before every handler call so that Revit calls the handler on its own thread,
+        /// Raised by the handler for every call so that Revit calls the handler on its own thread,
         /// since the Revit API may not be used from the pool threads that serve requests.
         /// </summary>
         private readonly ExternalEvent _externalEvent;
@@ -768,16 +768,15 @@ namespace Ixrorix.Bridge
         }
 
         /// <summary>
-        /// Raising the external event asks Revit to call the handler on its API thread, the only
-        /// thread allowed to use the document; ExecuteInRevitContext then returns the delegate's
+        /// ExecuteInRevitContext raises the external event, which asks Revit to call the handler on
+        /// its API thread, the only thread allowed to use the document, and returns the delegate's
         /// result to this request thread. A missing active document yields no_document, and any
         /// exception from the action becomes a revit_query_failed result, so callers see failures
         /// as values rather than exceptions.
         /// </summary>
         private object Execute(Func<Document, object> action)
         {
-            _externalEvent.Raise();
-            return _handler.ExecuteInRevitContext(uiApp =>
+            return _handler.ExecuteInRevitContext(_externalEvent, uiApp =>
             {
                 // Only the active document is used; with no project open the null-conditional
                 // gives null and the action never runs.
@@ -802,8 +801,7 @@ namespace Ixrorix.Bridge
         /// </summary>
         private object ExecuteUi(Func<UIDocument, object> action)
         {
-            _externalEvent.Raise();
-            return _handler.ExecuteInRevitContext(uiApp =>
+            return _handler.ExecuteInRevitContext(_externalEvent, uiApp =>
             {
                 UIDocument uidoc = uiApp.ActiveUIDocument;
                 if (uidoc == null || uidoc.Document == null)

@@ -90,6 +90,17 @@ namespace Ixrorix.Bridge.Tests
             Assert.Equal(new[] { "GET", marker, "404" }, fields.Skip(1).Take(3));
             Assert.True(DateTime.Parse(fields[0]) > DateTime.UtcNow.AddMinutes(-1));
         }
+
+        [Fact]
+        public void TwoRequestsAtOnceAreBothServed()
+        {
+            var started = DateTime.UtcNow;
+            var query = _host.Client.GetAsync(HostFixture.Url("/model/levels"));
+            var ui = _host.Client.PostAsync(HostFixture.Url("/ui/select-elements"), new StringContent("{\"element_ids\":[500]}", Encoding.UTF8, "application/json"));
+            Assert.Equal(HttpStatusCode.OK, query.Result.StatusCode);
+            Assert.Equal(HttpStatusCode.OK, ui.Result.StatusCode);
+            Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(5));
+        }
     }
 
     public class NoDocumentTests
