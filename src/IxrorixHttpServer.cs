@@ -667,9 +667,11 @@ namespace Ixrorix.Bridge
             }
             catch (Exception ex)
             {
-                // Reached for failures outside the Execute delegates, such as reading the request
-                // or serializing a result.
-                Send(resp, 500, Error("internal_error", ex.Message));
+                // Reached for failures outside the Execute delegates, such as reading the request,
+                // serializing a result or writing it to a client that has gone; after a failed
+                // write the answer can no longer be sent, and that second failure is ignored.
+                try { Send(resp, 500, Error("internal_error", ex.Message)); }
+                catch { }
             }
             finally
             {

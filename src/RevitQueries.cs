@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
@@ -1267,7 +1268,8 @@ namespace Ixrorix.Bridge
         /// Tries three cultures in turn, invariant, the thread's current culture, then German, and
         /// returns on the first success. NumberStyles.Any allows signs, thousands separators,
         /// currency symbols and exponents, but trailing unit text such as m² makes every attempt
-        /// fail.
+        /// fail. A comma that is not followed by a group of three digits, as in 12,5, is a decimal
+        /// comma, so then only a culture that reads the comma as its decimal separator is tried.
         /// </summary>
         private static bool TryParseScheduleNumber(string raw, out double value)
         {
@@ -1278,12 +1280,14 @@ namespace Ixrorix.Bridge
             }
 
             string s = raw.Trim();
-            if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out value))
+            bool decimalComma = Regex.IsMatch(s, @",(?!\d{3}(?!\d))");
+            if (!decimalComma && double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out value))
             {
                 return true;
             }
 
-            if (double.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out value))
+            if ((!decimalComma || CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator == ",")
+                && double.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out value))
             {
                 return true;
             }
@@ -1943,7 +1947,7 @@ namespace Ixrorix.Bridge
                     requested_count = changes.Count,
                     valid_count = validations.Count(v => v.ok),
                     failure_count = validations.Count(v => !v.ok),
-                    results = validations
+                    results = validations.Select(v => v.ToResult()).ToList()
                 };
                 WriteAudit(doc, "batch_update_parameters", true, confirm, "dry_run", preview);
                 return preview;

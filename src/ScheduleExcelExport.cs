@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
 using ClosedXML.Excel;
 
@@ -256,7 +257,9 @@ namespace Ixrorix.Bridge
                     // Units are keyed by body column index, as AddScheduleSheet looks them up.
                     // Hidden fields have no column, so they are skipped without using up an
                     // index. A column gets a unit label only when its field is area, length
-                    // or volume. The label is text only; the values are not converted.
+                    // or volume. The label is text only; the values are not converted, so a
+                    // length column is labelled only where its cells show metres: in the field's
+                    // own units, or the document's where the field uses the default.
                     int column = 0;
                     for (int i = 0; i < def.GetFieldCount(); i++)
                     {
@@ -273,7 +276,11 @@ namespace Ixrorix.Bridge
                         }
                         else if (specId == SpecTypeId.Length)
                         {
-                            columnUnits[column] = "m";
+                            FormatOptions format = field.GetFormatOptions();
+                            if ((format.UseDefault ? doc.GetUnits().GetFormatOptions(specId) : format).GetUnitTypeId() == UnitTypeId.Meters)
+                            {
+                                columnUnits[column] = "m";
+                            }
                         }
                         else if (specId == SpecTypeId.Volume)
                         {
@@ -459,12 +466,13 @@ namespace Ixrorix.Bridge
                 safeName = safeName.Substring(0, 31);
             }
 
-            // Name clashes, including with the Cover sheet, get _1, _2 and so on, with the base
-            // shortened so the result stays within 31 characters. Example: a 31-character name
-            // seen twice becomes its first 29 characters plus "_1".
+            // Name clashes in any letter case, as Excel compares sheet names, including with the
+            // Cover sheet, get _1, _2 and so on, with the base shortened so the result stays
+            // within 31 characters. Example: a 31-character name seen twice becomes its first 29
+            // characters plus "_1".
             int dupCounter = 1;
             string finalName = safeName;
-            while (workbook.Worksheets.Any(w => w.Name == finalName))
+            while (workbook.Worksheets.Any(w => string.Equals(w.Name, finalName, StringComparison.OrdinalIgnoreCase)))
             {
                 string suffix = "_" + dupCounter;
                 int maxLength = 31 - suffix.Length;
@@ -568,9 +576,10 @@ namespace Ixrorix.Bridge
                     // Unit labels are removed before parsing so that "12.50 m²" reads as a number;
                     // only the parse sees this stripped text, and a cell that is not a number
                     // keeps its original text. Parsing tries the current culture first, then tries
-                    // again with commas turned into points under the invariant culture;
-                    // NumberStyles.Float allows no group separators. Example: "12,50" fails under
-                    // an English culture, then parses as 12.5.
+                    // again under the invariant culture, where a comma before each group of three
+                    // digits separates thousands and any other comma is turned into a point;
+                    // NumberStyles.Float allows no group separators. Example: "12,50" and "1,200"
+                    // fail under an English culture, then parse as 12.5 and 1200.
                     string cleanNumStr = textVal
                         .Replace("m²", "")
                         .Replace("m3", "")
@@ -580,7 +589,9 @@ namespace Ixrorix.Bridge
                     bool isNumber = double.TryParse(cleanNumStr, NumberStyles.Float, CultureInfo.CurrentCulture, out double numVal);
                     if (!isNumber)
                     {
-                        isNumber = double.TryParse(cleanNumStr.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out numVal);
+                        isNumber = Regex.IsMatch(cleanNumStr, @",(?!\d{3}(?!\d))")
+                            ? double.TryParse(cleanNumStr.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out numVal)
+                            : double.TryParse(cleanNumStr, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out numVal);
                     }
 
                     var cell = ws.Cell(currentXlsRow, c + 1);

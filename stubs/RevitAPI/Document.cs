@@ -162,6 +162,15 @@ namespace Autodesk.Revit.DB
         internal Units()
         {
         }
+
+        // The units UnitFormatUtils writes each spec in.
+        public FormatOptions GetFormatOptions(ForgeTypeId specTypeId) => new FormatOptions(new JObject
+        {
+            ["unit"] = specTypeId == SpecTypeId.Length ? "millimeters"
+                : specTypeId == SpecTypeId.Area ? "squareMeters"
+                : specTypeId == SpecTypeId.Volume ? "cubicMeters"
+                : throw new ArgumentException("The spec '" + specTypeId?.TypeId + "' has no display units.")
+        });
     }
 
     public class FailureMessage

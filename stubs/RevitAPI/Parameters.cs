@@ -161,6 +161,11 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    public static class UnitTypeId
+    {
+        public static ForgeTypeId Meters { get; } = new ForgeTypeId("unit:meters");
+    }
+
     public static class UnitFormatUtils
     {
         public static string Format(Units units, ForgeTypeId specTypeId, double value, bool forEditing) => Text(specTypeId, value);

@@ -55,6 +55,8 @@ namespace Ixrorix.Bridge.Tests
         [Fact]
         public void BatchUpdateParameters()
         {
+            JToken preview = _host.PostOk("/elements/batch-update-parameters", new { changes = new[] { new { element_id = 502, parameter_name = "Mark", value = "D103A" } } });
+            Assert.Equal(JToken.Parse("{'ok':true,'element_id':502,'parameter_name':'Mark','current_value':'D103','proposed_value':'D103A','storage_type':'String'}"), preview["results"].Single());
             JToken result = PreviewThenCommit("/elements/batch-update-parameters", JObject.FromObject(new
             {
                 changes = new object[]

@@ -100,12 +100,6 @@ namespace Ixrorix.Bridge.Tests
 
         public void Dispose()
         {
-            // The client has its answer once the body is written, before the server closes it and
-            // logs the request; stopping the listener in between ends the process. So the host
-            // stops only once the request log has been still for a moment.
-            string log = Path.Combine(DataFolder, "logs", "bridge.log");
-            for (long size = -1; size != new FileInfo(log).Length; Thread.Sleep(100))
-                size = new FileInfo(log).Length;
             _stop.Cancel();
             _main.Join();
             Client?.Dispose();

@@ -123,8 +123,9 @@ namespace Ixrorix.Bridge.Tests
             IXLWorksheet doors = workbook.Worksheet("Door Schedule");
             Assert.Equal(new[] { "Mark", "Level 1", "D101", "D102", "D103", "Level 1: 3", "Level 2", "D201", "Level 2: 1", "Grand total: 4" },
                 Enumerable.Range(1, 10).Select(r => doors.Cell(r, 1).GetString()));
+            // Widths show in the document's millimetres, so they get no metre label.
             Assert.Equal(914, doors.Cell("C3").GetDouble());
-            Assert.Equal("#,##0.00 \"m\"", doors.Cell("C3").Style.NumberFormat.Format);
+            Assert.Equal("", doors.Cell("C3").Style.NumberFormat.Format);
             Assert.True(doors.Cell("A2").Style.Font.Bold);
             Assert.Equal(XLBorderStyleValues.Thin, doors.Cell("A6").Style.Border.TopBorder);
             Assert.False(doors.Cell("A3").Style.Font.Bold);
@@ -179,6 +180,25 @@ namespace Ixrorix.Bridge.Tests
             Assert.Equal(HttpStatusCode.OK, host.Post("/schedule/export-excel", new { output_path = path, schedule_names = new[] { "Rooms:Old", "Rooms/Old" } }).Status);
             using var workbook = new XLWorkbook(path);
             Assert.Equal(new[] { "RoomsOld", "RoomsOld_1" }, workbook.Worksheets.Select(w => w.Name));
+        }
+    }
+
+    public class ScheduleNumberTests
+    {
+        [Fact]
+        public void CellsWithDigitGroupsAndDecimalCommasAreReadAsNumbers()
+        {
+            using var host = new HostFixture(HostFixture.ModelVariant(m =>
+            {
+                HostFixture.Element(m, 500)["parameters"].Single(p => (string)p["name"] == "Unit Cost").Replace(JToken.Parse("{'name':'Unit Cost','storage':'String','value':'1,200'}"));
+                HostFixture.Element(m, 501)["parameters"].Single(p => (string)p["name"] == "Unit Cost").Replace(JToken.Parse("{'name':'Unit Cost','storage':'String','value':'12,5'}"));
+            }));
+            Assert.Equal(2863, (double)host.GetOk("/schedule/column-sum?schedule=door&column=cost")["sum"]);
+
+            string path = Path.Combine(Path.GetTempPath(), "ixrorix-" + Guid.NewGuid().ToString("N") + ".xlsx");
+            host.PostOk("/schedule/export-excel", new { output_path = path, schedule_names = new[] { "Door Schedule" } });
+            using var workbook = new XLWorkbook(path);
+            Assert.Equal((1200, 12.5), (workbook.Worksheet(1).Cell("E3").GetDouble(), workbook.Worksheet(1).Cell("E4").GetDouble()));
         }
     }
 }

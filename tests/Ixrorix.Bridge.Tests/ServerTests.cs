@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -100,6 +101,19 @@ namespace Ixrorix.Bridge.Tests
             Assert.Equal(HttpStatusCode.OK, query.Result.StatusCode);
             Assert.Equal(HttpStatusCode.OK, ui.Result.StatusCode);
             Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(5));
+        }
+
+        [Fact]
+        public void AClientThatHangsUpDoesNotStopTheService()
+        {
+            // Each client resets its connection before the answer comes back from Revit's thread.
+            for (int i = 0; i < 3; i++)
+            {
+                using var client = new TcpClient("localhost", 8775) { LingerState = new LingerOption(true, 0) };
+                client.GetStream().Write(Encoding.ASCII.GetBytes("GET /model/levels HTTP/1.1\r\nHost: localhost\r\nX-Ixrorix-Token: " + HostFixture.Token + "\r\n\r\n"));
+            }
+            Thread.Sleep(200);
+            Assert.Equal(HttpStatusCode.OK, _host.Get("/model/levels").Status);
         }
     }
 
