@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
@@ -1280,7 +1279,7 @@ namespace Ixrorix.Bridge
             }
 
             string s = raw.Trim();
-            bool decimalComma = Regex.IsMatch(s, @",(?!\d{3}(?!\d))");
+            bool decimalComma = ScheduleExcelExport.HasDecimalComma(s);
             if (!decimalComma && double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out value))
             {
                 return true;

@@ -179,6 +179,12 @@ namespace Ixrorix.Bridge
         }
 
         /// <summary>
+        /// True when a comma in the text is not followed by a group of exactly three digits, as in
+        /// 12,5, so that it can only be a decimal comma; 1,200 and 1,234.5 give false.
+        /// </summary>
+        internal static bool HasDecimalComma(string text) => Regex.IsMatch(text, @",(?!\d{3}(?!\d))");
+
+        /// <summary>
         /// Collects Project Information parameters that have a non-blank value into a
         /// case-insensitive dictionary. String parameters use their raw text; other parameters use
         /// their formatted value string. When two parameters share a name, the first one seen is
@@ -589,7 +595,7 @@ namespace Ixrorix.Bridge
                     bool isNumber = double.TryParse(cleanNumStr, NumberStyles.Float, CultureInfo.CurrentCulture, out double numVal);
                     if (!isNumber)
                     {
-                        isNumber = Regex.IsMatch(cleanNumStr, @",(?!\d{3}(?!\d))")
+                        isNumber = HasDecimalComma(cleanNumStr)
                             ? double.TryParse(cleanNumStr.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out numVal)
                             : double.TryParse(cleanNumStr, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out numVal);
                     }
