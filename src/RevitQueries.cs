@@ -598,7 +598,7 @@ namespace Ixrorix.Bridge
             {
                 // A type id of -1, which comes from InvalidElementId, is skipped, so only
                 // instances with a real type are counted.
-                int typeId = (inst as Element)?.GetTypeId()?.IntegerValue ?? -1;
+                int typeId = inst.GetTypeId()?.IntegerValue ?? -1;
                 if (typeId >= 0)
                 {
                     instanceCounts[typeId] = instanceCounts.TryGetValue(typeId, out int c) ? c + 1 : 1;
@@ -617,8 +617,8 @@ namespace Ixrorix.Bridge
                     family_name = g.Key.family,
                     category = g.Key.category,
                     type_count = g.Count(),
-                    placed_instance_count = g.Sum(s => instanceCounts.TryGetValue((s as Element).Id.IntegerValue, out int c) ? c : 0),
-                    sample_type_names = g.Select(s => (s as Element).Name).OrderBy(n => n).Take(8).ToList()
+                    placed_instance_count = g.Sum(s => instanceCounts.TryGetValue(s.Id.IntegerValue, out int c) ? c : 0),
+                    sample_type_names = g.Select(s => s.Name).OrderBy(n => n).Take(8).ToList()
                 }).OrderByDescending(r => r.placed_instance_count).ThenBy(r => r.family_name).Take(limit).Cast<object>().ToList();
 
             return new { total_returned = rows.Count, families = rows };
@@ -639,11 +639,11 @@ namespace Ixrorix.Bridge
             // Types without a category are excluded first, which also keeps the later
             // Category.Name calls in the filters and the sort away from null.
             IEnumerable<ElementType> q = new FilteredElementCollector(doc).OfClass(typeof(ElementType)).Cast<ElementType>()
-                .Where(t => (t as Element).Category != null);
+                .Where(t => t.Category != null);
 
             if (!string.IsNullOrWhiteSpace(category))
             {
-                q = q.Where(t => (t as Element).Category.Name.IndexOf(category, StringComparison.OrdinalIgnoreCase) >= 0);
+                q = q.Where(t => t.Category.Name.IndexOf(category, StringComparison.OrdinalIgnoreCase) >= 0);
             }
 
             if (!string.IsNullOrWhiteSpace(familyName))
@@ -651,12 +651,12 @@ namespace Ixrorix.Bridge
                 q = q.Where(t => (t.FamilyName ?? "").IndexOf(familyName, StringComparison.OrdinalIgnoreCase) >= 0);
             }
 
-            List<object> rows = q.OrderBy(t => (t as Element).Category.Name).ThenBy(t => t.FamilyName).ThenBy(t => (t as Element).Name)
+            List<object> rows = q.OrderBy(t => t.Category.Name).ThenBy(t => t.FamilyName).ThenBy(t => t.Name)
                 .Take(limit)
                 .Select(t =>
                 {
-                    int id = (t as Element).Id.IntegerValue;
-                    string cat = (t as Element).Category.Name;
+                    int id = t.Id.IntegerValue;
+                    string cat = t.Category.Name;
                     string fam = t.FamilyName ?? "";
                     return (object)new
                     {
@@ -666,8 +666,8 @@ namespace Ixrorix.Bridge
                         id,
                         category = cat,
                         family_name = fam,
-                        family_id = t is FamilySymbol fs ? (int?)(fs.Family as Element).Id.IntegerValue : null,
-                        type_name = (t as Element).Name,
+                        family_id = t is FamilySymbol fs ? (int?)fs.Family.Id.IntegerValue : null,
+                        type_name = t.Name,
                         is_system_family = !(t is FamilySymbol)
                     };
                 }).ToList();
@@ -718,9 +718,9 @@ namespace Ixrorix.Bridge
                     dry_run = true,
                     requires_confirmation = !confirm,
                     type_id = typeId,
-                    category = (elemType as Element).Category?.Name ?? "",
+                    category = elemType.Category?.Name ?? "",
                     family_name = elemType.FamilyName ?? "",
-                    current_name = (elemType as Element).Name,
+                    current_name = elemType.Name,
                     new_name = newName
                 };
                 WriteAudit(doc, "rename_family_type", true, confirm, "dry_run", preview);
@@ -729,7 +729,7 @@ namespace Ixrorix.Bridge
 
             // The old name is captured before the transaction so the result can still report it
             // after Name has been overwritten.
-            string oldName = (elemType as Element).Name;
+            string oldName = elemType.Name;
             try
             {
                 // The rename must run inside an open Transaction. If setting Name throws, the
@@ -738,7 +738,7 @@ namespace Ixrorix.Bridge
                 using (Transaction tx = new Transaction(doc, "Ixrorix rename family type"))
                 {
                     tx.Start();
-                    (elemType as Element).Name = newName;
+                    elemType.Name = newName;
                     tx.Commit();
                 }
             }
@@ -842,8 +842,8 @@ namespace Ixrorix.Bridge
         private static bool FamilyTypeNameExists(Document doc, ElementType elemType, string newName)
         {
             return new FilteredElementCollector(doc).OfClass(elemType.GetType()).Cast<ElementType>()
-                .Where(t => (t as Element).Id != (elemType as Element).Id && string.Equals(t.FamilyName, elemType.FamilyName, StringComparison.OrdinalIgnoreCase))
-                .Any(t => string.Equals((t as Element).Name, newName, StringComparison.OrdinalIgnoreCase));
+                .Where(t => t.Id != elemType.Id && string.Equals(t.FamilyName, elemType.FamilyName, StringComparison.OrdinalIgnoreCase))
+                .Any(t => string.Equals(t.Name, newName, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
@@ -853,8 +853,8 @@ namespace Ixrorix.Bridge
         private static bool FamilyNameExists(Document doc, Family family, string newName)
         {
             return new FilteredElementCollector(doc).OfClass(typeof(Family)).Cast<Family>()
-                .Where(f => (f as Element).Id != (family as Element).Id && f.FamilyCategory?.Id == family.FamilyCategory?.Id)
-                .Any(f => string.Equals((f as Element).Name, newName, StringComparison.OrdinalIgnoreCase));
+                .Where(f => f.Id != family.Id && f.FamilyCategory?.Id == family.FamilyCategory?.Id)
+                .Any(f => string.Equals(f.Name, newName, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
@@ -2250,7 +2250,7 @@ namespace Ixrorix.Bridge
             }
 
             FamilySymbol titleblock = doc.GetElement(new ElementId(titleblockTypeId)) as FamilySymbol;
-            if (titleblock == null || (titleblock as Element).Category?.Id.IntegerValue != (int)BuiltInCategory.OST_TitleBlocks)
+            if (titleblock == null || titleblock.Category?.Id.IntegerValue != (int)BuiltInCategory.OST_TitleBlocks)
             {
                 return new { error = "Titleblock type " + titleblockTypeId + " was not found." };
             }
