@@ -520,10 +520,10 @@ namespace Ixrorix.Bridge
                 }
             }
 
-            // totalRowXlsIndex records the sheet row of the grand total, and blueBandData collects
+            // totalRowXlsIndex records the sheet row of the grand total, and bandRows collects
             // the sheet rows that get the band style.
             int totalRowXlsIndex = -1;
-            var blueBandData = new List<int>();
+            var bandRows = new List<int>();
 
             for (int r = 0; r < rows; r++)
             {
@@ -554,26 +554,26 @@ namespace Ixrorix.Bridge
                 // match consumes it and the next clean row becomes the target. Example: clean rows
                 // [H, A, B] against live rows [H, G1, A, B, T], with the grand total shown,
                 // dequeue H, A and B, band G1, and mark T as the total at sheet row 5.
-                bool isDuplicateHeader = false;
+                bool matchesCleanRow = false;
                 if (rowQueue.Count > 0 && currentMergedText == rowQueue.Peek())
                 {
-                    isDuplicateHeader = true;
+                    matchesCleanRow = true;
                     rowQueue.Dequeue();
                 }
 
                 // The flag only decides banding: rows that neither matched a clean row nor are the
-                // grand total go into blueBandData, while every row that reaches this point is
+                // grand total go into bandRows, while every row that reaches this point is
                 // written below.
-                bool shouldWriteToXls = !isDuplicateHeader && !isGrandTotal;
+                bool isBandRow = !matchesCleanRow && !isGrandTotal;
 
                 if (isGrandTotal)
                 {
                     totalRowXlsIndex = currentXlsRow;
                 }
 
-                if (shouldWriteToXls)
+                if (isBandRow)
                 {
-                    blueBandData.Add(currentXlsRow);
+                    bandRows.Add(currentXlsRow);
                 }
 
                 for (int c = 0; c < cols; c++)
@@ -651,21 +651,21 @@ namespace Ixrorix.Bridge
 
             // If row 1 was banded, the band style replaces its dotted side borders and keeps its
             // gray fill.
-            foreach (int r in blueBandData)
+            foreach (int r in bandRows)
             {
-                var blueRange = ws.Range(r, 1, r, cols);
-                blueRange.Style.Font.Bold = true;
-                blueRange.Style.Border.TopBorder = XLBorderStyleValues.Thin;
-                blueRange.Style.Border.BottomBorder = XLBorderStyleValues.Thin;
-                blueRange.Style.Border.TopBorderColor = XLColor.Black;
-                blueRange.Style.Border.BottomBorderColor = XLColor.Black;
-                blueRange.Style.Border.LeftBorder = XLBorderStyleValues.None;
-                blueRange.Style.Border.RightBorder = XLBorderStyleValues.None;
-                blueRange.Style.Border.InsideBorder = XLBorderStyleValues.None;
+                var bandRange = ws.Range(r, 1, r, cols);
+                bandRange.Style.Font.Bold = true;
+                bandRange.Style.Border.TopBorder = XLBorderStyleValues.Thin;
+                bandRange.Style.Border.BottomBorder = XLBorderStyleValues.Thin;
+                bandRange.Style.Border.TopBorderColor = XLColor.Black;
+                bandRange.Style.Border.BottomBorderColor = XLColor.Black;
+                bandRange.Style.Border.LeftBorder = XLBorderStyleValues.None;
+                bandRange.Style.Border.RightBorder = XLBorderStyleValues.None;
+                bandRange.Style.Border.InsideBorder = XLBorderStyleValues.None;
             }
 
             // The total row gets the gray fill and thin top and bottom lines; it is never in
-            // blueBandData, because isGrandTotal keeps it out.
+            // bandRows, because isGrandTotal keeps it out.
             if (totalRowXlsIndex != -1)
             {
                 var totalRange = ws.Range(totalRowXlsIndex, 1, totalRowXlsIndex, cols);
