@@ -1092,22 +1092,22 @@ namespace Ixrorix.Bridge
         {
             try
             {
-                ElementId psid = field.ParameterId;
-                if (psid == null || psid == ElementId.InvalidElementId)
+                ElementId parameterId = field.ParameterId;
+                if (parameterId == null || parameterId == ElementId.InvalidElementId)
                 {
                     return SpecTypeId.Number;
                 }
 
-                ParameterElement pe = doc.GetElement(psid) as ParameterElement;
+                ParameterElement pe = doc.GetElement(parameterId) as ParameterElement;
                 if (pe == null)
                 {
                     return SpecTypeId.Number;
                 }
 
-                InternalDefinition id = pe.GetDefinition();
-                if (id != null)
+                InternalDefinition definition = pe.GetDefinition();
+                if (definition != null)
                 {
-                    return NormalizeSpecTypeId(id.GetDataType());
+                    return NormalizeSpecTypeId(definition.GetDataType());
                 }
             }
             catch
@@ -1140,12 +1140,12 @@ namespace Ixrorix.Bridge
         private static string FormatScheduleNumericSum(Document doc, ScheduleField field, double sum)
         {
             Units units = doc.GetUnits();
-            ForgeTypeId specFallback = ResolveSpecTypeForScheduleField(doc, field);
+            ForgeTypeId specTypeId = ResolveSpecTypeForScheduleField(doc, field);
 
             try
             {
                 // Format with this document's display units.
-                return UnitFormatUtils.Format(units, specFallback, sum, false);
+                return UnitFormatUtils.Format(units, specTypeId, sum, false);
             }
             catch
             {
@@ -1296,8 +1296,8 @@ namespace Ixrorix.Bridge
             // throws CultureNotFoundException when the culture is unavailable.
             try
             {
-                CultureInfo c1 = CultureInfo.GetCultureInfo("de-DE");
-                if (double.TryParse(s, NumberStyles.Any, c1, out value))
+                CultureInfo german = CultureInfo.GetCultureInfo("de-DE");
+                if (double.TryParse(s, NumberStyles.Any, german, out value))
                 {
                     return true;
                 }
