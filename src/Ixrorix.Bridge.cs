@@ -17,7 +17,7 @@ namespace Ixrorix.Bridge
 
         private IxrorixHttpServer _server;
         private IxrorixExternalEventHandler _handler;
-        private Autodesk.Revit.UI.ExternalEvent _externalEvent;
+        private ExternalEvent _externalEvent;
 
         public int Port { get; }
         public bool IsRunning => _server != null;
@@ -34,7 +34,7 @@ namespace Ixrorix.Bridge
             Stop();
 
             _handler = new IxrorixExternalEventHandler();
-            _externalEvent = Autodesk.Revit.UI.ExternalEvent.Create(_handler);
+            _externalEvent = ExternalEvent.Create(_handler);
             _server = new IxrorixHttpServer(_handler, _externalEvent, Port);
             _server.Start();
         }

@@ -661,9 +661,7 @@ namespace Ixrorix.Bridge
 
                 // On GET routes every error result maps to 404, not only unknown paths:
                 // no_document and revit_query_failed results get 404 as well.
-                bool isNotFound = HasErrorKey(data);
-                int statusCode = isNotFound ? 404 : 200;
-                Send(resp, statusCode, data);
+                Send(resp, HasErrorKey(data) ? 404 : 200, data);
             }
             catch (Exception ex)
             {

@@ -192,8 +192,7 @@ namespace Ixrorix.Bridge
                 return "\"\"";
             }
 
-            var t = text.Replace("\"", "\"\"");
-            return "\"" + t + "\"";
+            return "\"" + text.Replace("\"", "\"\"") + "\"";
         }
     }
 }
